@@ -3,6 +3,7 @@ using System.Linq;
 using System.Linq.Expressions;
 using NHibernate;
 using NHibernate.Linq;
+using NHibernate.Type;
 
 namespace com.prilaria.ObjectContexts.NHibernate {
   public abstract class ObjectContextBase : IObjectContext, IDisposable {
@@ -26,8 +27,8 @@ namespace com.prilaria.ObjectContexts.NHibernate {
     public T Find<T>(params object[] ids) where T : class {
       if (!Session.Transaction.IsActive)
         Session.BeginTransaction();
-      // One id is passed as-is; several ids are passed together as one array, for composite keys.
-      return Session.Get<T>(ids != null && ids.Length == 1 ? ids[0] : ids);
+      // One id is passed as-is; several ids fill the composite key's class, in the key's mapped order.
+      return Session.Get<T>(ids != null && ids.Length == 1 ? ids[0] : CompositeId<T>(ids));
     }
 
     public IQueryable<T> Find<T>(Expression<Func<T, bool>> predicate) where T : class {
@@ -58,7 +59,7 @@ namespace com.prilaria.ObjectContexts.NHibernate {
     public void Delete<T>(params object[] ids) where T : class {
       if (!Session.Transaction.IsActive)
         Session.BeginTransaction();
-      var obj = Session.Get<T>(ids != null && ids.Length == 1 ? ids[0] : ids);
+      var obj = Session.Get<T>(ids != null && ids.Length == 1 ? ids[0] : CompositeId<T>(ids));
       // An id with no stored record is ignored.
       if (obj != null)
         Session.Delete(obj);        
@@ -69,6 +70,13 @@ namespace com.prilaria.ObjectContexts.NHibernate {
         Session.BeginTransaction();
       foreach (var obj in Find<T>(predicate))
         Session.Delete(obj);
+    }
+
+    private object CompositeId<T>(object[] ids) where T : class {
+      var type = (IAbstractComponentType)Session.SessionFactory.GetClassMetadata(typeof(T)).IdentifierType;
+      var id = Activator.CreateInstance(type.ReturnedClass, true);
+      type.SetPropertyValues(id, ids);
+      return id;
     }
 
     public void Commit() {
